@@ -59,7 +59,7 @@ namespace Tools.CQ.LI.Service
 
         #region 构造函数
 
-        public LogKeyService()
+        public LogKeyService() : this(DefaultLogRoot)
         {
         }
 

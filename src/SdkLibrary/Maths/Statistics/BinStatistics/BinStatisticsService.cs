@@ -22,7 +22,7 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
             _bins = LoadFromJson();
         }
         public IEnumerable<BinStatisticsModel> BinModels => _bins.ToList();
-        private readonly string _filePath = $"{Environment.CurrentDirectory}\\Configs\\BinAlarm.json";
+        private readonly string _filePath = Path.Combine(Environment.CurrentDirectory, "Configs", "BinAlarm.json");
         private object _lockOjbect = new object();
         /// <summary>
         /// 初始化 Bin 数据
