@@ -1,5 +1,7 @@
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace SdkLibrary.Maths.Statistics.BinStatistics
@@ -41,17 +43,30 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
                 device.TotalFailed = device.TotalTested - device.TotalPassed;
                 device.Yieid = (float)device.TotalPassed / device.TotalTested * 100;
             }
+            SaveToJson(_filePath);
         }
 
         // 采集软件 BIN 统计数据
         public void CollectSoftwareBin(Site siteName)
+        {
+            CollectBin(SoftwareBinInformation, siteName);
+        }
+
+        // 采集硬件 BIN 统计数据
+        public void CollectHardwareBin(Site siteName)
+        {
+            CollectBin(HardwareBinInformation, siteName);
+        }
+
+        // 在指定的 BIN 列表中计数
+        private void CollectBin(List<BinInformation> binInformation, Site siteName)
         {
             string binNo = "Bin[1]";
             string binType = "P PASS";
             string binDescription = "描述信息";
             int binCount = 1;
 
-            var bin = SoftwareBinInformation.FirstOrDefault(b =>
+            var bin = binInformation.FirstOrDefault(b =>
                 b.SiteName == siteName &&
                 b.SoftwareBinNo == binNo &&
                 b.BinType == binType);
@@ -59,11 +74,11 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
             if (bin != null)
             {
                 bin.BinCount += binCount;
-                UpdateBinningPercentage();
+                UpdateBinningPercentage(binInformation);
             }
             else
             {
-                SoftwareBinInformation.Add(new BinInformation
+                binInformation.Add(new BinInformation
                 {
                     SiteName = siteName,
                     SoftwareBinNo = binNo,
@@ -72,20 +87,38 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
                     BinCount = binCount,
                     BinningPercentage = 0
                 });
-                UpdateBinningPercentage();
+                UpdateBinningPercentage(binInformation);
             }
+            SaveToJson(_filePath);
         }
 
-        public void CollectHardwareBin(Site siteName)
-        {
-        }
-
+        // 从 JSON 文件读取统计数据，文件不存在时保持不变
         public void LoadFromJson(string filePath)
         {
+            if (!File.Exists(filePath))
+                return;
+
+            var data = JsonConvert.DeserializeAnonymousType(File.ReadAllText(filePath), new
+            {
+                DeviceStatistics,
+                SoftwareBinInformation,
+                HardwareBinInformation
+            });
+            DeviceStatistics = data.DeviceStatistics;
+            SoftwareBinInformation = data.SoftwareBinInformation;
+            HardwareBinInformation = data.HardwareBinInformation;
         }
 
+        // 将统计数据保存为 JSON 文件
         private void SaveToJson(string filePath)
         {
+            var data = new
+            {
+                DeviceStatistics,
+                SoftwareBinInformation,
+                HardwareBinInformation
+            };
+            File.WriteAllText(filePath, JsonConvert.SerializeObject(data, Formatting.Indented));
         }
 
         // 清除所有统计数据
@@ -94,13 +127,14 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
             DeviceStatistics.Clear();
             SoftwareBinInformation.Clear();
             HardwareBinInformation.Clear();
+            SaveToJson(_filePath);
         }
 
         // 更新分 BIN 百分比
-        private void UpdateBinningPercentage()
+        private void UpdateBinningPercentage(List<BinInformation> binInformation)
         {
-            int totalBinCount = SoftwareBinInformation.Sum(b => b.BinCount);
-            foreach (var bin in SoftwareBinInformation)
+            int totalBinCount = binInformation.Sum(b => b.BinCount);
+            foreach (var bin in binInformation)
             {
                 bin.BinningPercentage = totalBinCount > 0 ? (float)bin.BinCount / totalBinCount * 100 : 0;
             }
