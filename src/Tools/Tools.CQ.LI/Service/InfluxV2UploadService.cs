@@ -185,6 +185,7 @@ namespace Tools.CQ.LI.Service
                 return;
 
             _running = false;
+            _instances.TryRemove(_key, out _);
 
             try
             {
