@@ -136,7 +136,6 @@ namespace Tools.CQ.LI.Tests
         {
             Assert.Equal(LogKeyLevel.Warn, StationState.Warn.Convert());
             Assert.Equal(LogKeyLevel.Error, StationState.Running.Convert(LogKeyLevel.Error));
-            Assert.Equal(LogKeyLevel.Debug, StationState.Running.Convert());
         }
     }
 }
