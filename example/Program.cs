@@ -15,9 +15,11 @@ namespace Example
         {
             string url = args.Length > 0 ? args[0] : "http://localhost:8086";
             string root = AppDomain.CurrentDomain.BaseDirectory;
+            string logRoot = Path.Combine(root, "Logs");
+            string influxLogRoot = Path.Combine(root, "InfluxLogs");
 
             // 日志：同一 Key 的重复消息写入同一行并标记 Repeat
-            var log = LogKeyService.CreateOrGet("example", Path.Combine(root, "Logs"));
+            var log = LogKeyService.CreateOrGet("example", logRoot);
             log.IntervalMs = 1000;
             log.WriteLine("Station", "start");
             log.WriteLine("Station", "door open", LogKeyLevel.Warn);
@@ -33,7 +35,7 @@ namespace Example
                 Org = "station",
                 Bucket = "production",
                 Token = "station-token",
-                LocalLogRoot = Path.Combine(root, "InfluxLogs"),
+                LocalLogRoot = influxLogRoot,
             });
             long[] cycles = { 1200, 1000, 1100 };
             for (int i = 0; i < cycles.Length; i++)
@@ -44,11 +46,11 @@ namespace Example
             influx.Dispose();
             log.Dispose();
 
-            Console.WriteLine($"Logs: {Path.Combine(root, "Logs")}");
-            foreach (string file in Directory.GetFiles(Path.Combine(root, "Logs"), "*.log", SearchOption.AllDirectories))
+            Console.WriteLine($"Logs: {logRoot}");
+            foreach (string file in Directory.GetFiles(logRoot, "*.log", SearchOption.AllDirectories))
                 Console.WriteLine(File.ReadAllText(file));
-            Console.WriteLine($"Uploads to {url}: {Path.Combine(root, "InfluxLogs")}");
-            foreach (string file in Directory.GetFiles(Path.Combine(root, "InfluxLogs"), "log.txt", SearchOption.AllDirectories))
+            Console.WriteLine($"Uploads to {url}: {influxLogRoot}");
+            foreach (string file in Directory.GetFiles(influxLogRoot, "log.txt", SearchOption.AllDirectories))
                 Console.WriteLine(File.ReadAllText(file));
         }
     }
