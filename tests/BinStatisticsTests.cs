@@ -56,13 +56,13 @@ namespace Tools.CQ.LI.Tests
         }
 
         [Theory]
-        [InlineData(BinAlarmModel.None, 1, 0f, 1, 0)]
-        [InlineData(BinAlarmModel.CountExceeded, 2, 0f, 0, 1)]
-        [InlineData(BinAlarmModel.PercentageGreaterExceeded, 1, 60f, 0, 1)]
-        [InlineData(BinAlarmModel.PercentageLessExceeded, 1, 55f, 0, 1)]
-        [InlineData(BinAlarmModel.ConsecutiveExceeded, 0, 0f, 2, 1)]
-        public void AlarmFiresOnlyWhenStartedAndSwitchedOnForTheBin(BinAlarmModel model,
-            int totalCountThreshold, float percentageThreshold, int continuousThreshold, int expected)
+        [InlineData(BinAlarmModel.None, 1, 0f, 0, 1, 0)]
+        [InlineData(BinAlarmModel.CountExceeded, 2, 0f, 0, 0, 1)]
+        [InlineData(BinAlarmModel.PercentageGreaterExceeded, 0, 50f, 2, 0, 1)]
+        [InlineData(BinAlarmModel.PercentageLessExceeded, 0, 55f, 1, 0, 1)]
+        [InlineData(BinAlarmModel.ConsecutiveExceeded, 0, 0f, 0, 2, 1)]
+        public void AlarmFiresOnlyWhenStartedAndSwitchedOnForTheBin(BinAlarmModel model, int totalCountThreshold,
+            float percentageThreshold, int workThreshold, int continuousThreshold, int expected)
         {
             using (StationDirectory())
             {
@@ -72,6 +72,7 @@ namespace Tools.CQ.LI.Tests
                     AlarmModel = model,
                     TotalCountThreshold = totalCountThreshold,
                     PercentageThreshold = percentageThreshold,
+                    WorkThreshold = workThreshold,
                     ContinuousThreshold = continuousThreshold,
                 };
                 var service = new BinStatisticsService();
@@ -84,7 +85,7 @@ namespace Tools.CQ.LI.Tests
                     fired++;
                 };
 
-                // 第二个 Bin 之后连续两次第一个 Bin：50%、66.7%，计数 1、2，连续 1、2
+                // 第二个 Bin 之后连续两次第一个 Bin：50%、66.7%，计数 1、2，连续 1、2，总数 2、3
                 void Run()
                 {
                     service.CollectBin(2);

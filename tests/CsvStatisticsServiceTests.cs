@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using SdkLibrary.Maths.Statistics.BinStatistics;
 using Xunit;
@@ -40,6 +41,14 @@ namespace Tools.CQ.LI.Tests
                 Assert.Equal(3, (int)saved["DeviceStatistics"][1]["TotalTested"]);
                 Assert.Equal(3, (int)saved["HardwareBinInformation"][0]["BinCount"]);
                 Assert.Equal(1, (int)saved["SoftwareBinInformation"][0]["BinCount"]);
+
+                loaded.ClearData();
+                loaded.CollectTested(Site.Site2, passed: 0);
+                saved = JObject.Parse(File.ReadAllText("CsvStatisticsServiceData.json"));
+                Assert.Equal(4, saved["DeviceStatistics"].Count());
+                Assert.Equal(0, (int)saved["DeviceStatistics"][0]["TotalTested"]);
+                Assert.Equal(1, (int)saved["DeviceStatistics"][1]["TotalFailed"]);
+                Assert.Empty(saved["HardwareBinInformation"]);
             }
         }
     }

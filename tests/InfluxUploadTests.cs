@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using InfluxDb;
 using Tools.CQ.LI.Maths;
@@ -88,6 +89,41 @@ namespace Tools.CQ.LI.Tests
                 Assert.Empty(server.PointsIn("line"));
                 Assert.Empty(server.PointsIn("off"));
                 Assert.Equal("", ReadLog(disabledLogRoot.Path));
+            }
+        }
+
+        [Fact]
+        public void DisposeEndsTheWorkerWhenTheLastFlushFailsOrHangs()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);   // 接受连接但从不应答
+            silent.Start();
+            Exception crashed = null;
+            UnhandledExceptionEventHandler onCrash = (s, e) => crashed = (Exception)e.ExceptionObject;
+            AppDomain.CurrentDomain.UnhandledException += onCrash;
+            using (var logRoot = new TempDirectory())
+            {
+                var refused = Options(FreePort(), Token, "shutdown", logRoot.Path);
+                refused.SilentFail = false;
+                var service = InfluxV2UploadService.CreateOrGet(refused);
+                service.Upload(new ProductStatistics());
+                service.Dispose();
+                AppDomain.CurrentDomain.UnhandledException -= onCrash;
+                Assert.Null(crashed);
+                Assert.StartsWith("[ERR] ", ReadLog(logRoot.Path));
+
+                var slow = Options(((IPEndPoint)silent.LocalEndpoint).Port, Token, "slow", logRoot.Path);
+                slow.TimeoutSeconds = 5;
+                slow.FlushIntervalMs = 0;
+                service = InfluxV2UploadService.CreateOrGet(slow);
+                service.Upload(new ProductStatistics());
+                using (silent.AcceptTcpClient())
+                {
+                    service.Dispose();
+                }
+                silent.Stop();
+                var worker = (Thread)typeof(InfluxV2UploadService)
+                    .GetField("_worker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+                Assert.True(worker.Join(TimeSpan.FromSeconds(30)));
             }
         }
     }

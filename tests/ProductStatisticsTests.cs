@@ -16,14 +16,16 @@ namespace Tools.CQ.LI.Tests
                 {
                     ProductStatistics.dataFilePath = System.IO.Path.Combine(dir.Path, "statistics.json");
                     var statistics = new ProductStatistics();
-                    using (var notified = new ManualResetEventSlim())
+                    using (var first = new ManualResetEventSlim())
+                    using (var second = new ManualResetEventSlim())
                     {
-                        statistics.PropertyChanged += (s, e) => notified.Set();
+                        statistics.PropertyChanged += (s, e) => first.Set();
+                        statistics.PropertyChanged += (s, e) => second.Set();
 
                         statistics.SetData(1, 1, 400, 1000);
                         statistics.SetData(2, 1, 500, 3000);
 
-                        Assert.True(notified.Wait(10000));
+                        Assert.True(first.Wait(10000) && second.Wait(10000));
                     }
 
                     Assert.Equal(2000f, statistics.AveragePeriod);

@@ -28,6 +28,7 @@ namespace Tools.CQ.LI.Controls
         {
             InitializeComponent();
             ViewModel = new LogViewerViewModel();
+            this.Loaded += OnLoaded;
             this.Unloaded += OnUnloaded;
         }
 
@@ -75,6 +76,16 @@ namespace Tools.CQ.LI.Controls
         private void LogListView_Loaded(object sender, RoutedEventArgs e)
         {
             _listScrollViewer = FindVisualChild<ScrollViewer>(logListView);
+        }
+
+        // 重新加载（如切换选项卡）后恢复卸载时取消的刷新订阅
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            if (LogCollection != null && !_renderingSubscribed)
+            {
+                CompositionTarget.Rendering += OnRendering;
+                _renderingSubscribed = true;
+            }
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading.Tasks;
 using Tools.CQ.LI.interfaces;
 
 namespace Tools.CQ.LI.Maths
@@ -171,7 +172,9 @@ namespace Tools.CQ.LI.Maths
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             // 异步调用属性更改事件，以通知UI线程更新界面
-            PropertyChanged?.BeginInvoke(this, new PropertyChangedEventArgs(propertyName), null, null);
+            var handler = PropertyChanged;
+            if (handler != null)
+                Task.Run(() => handler(this, new PropertyChangedEventArgs(propertyName)));
         }
 
         /// <summary>

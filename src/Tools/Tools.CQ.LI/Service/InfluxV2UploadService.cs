@@ -122,8 +122,15 @@ namespace Tools.CQ.LI.Service
             }
 
             // 退出前最后再写一次
-            if (batch.Count > 0)
-                Flush(batch);
+            try
+            {
+                if (batch.Count > 0)
+                    Flush(batch);
+            }
+            catch
+            {
+                // 忽略异常
+            }
         }
 
 
@@ -205,8 +212,9 @@ namespace Tools.CQ.LI.Service
             queueToDispose?.Dispose();
 
 
-            // 兜底：重建队列（防止后续意外访问崩溃）
+            // 兜底：重建已完成添加的空队列（防止后续意外访问崩溃，且未退出的后台线程随之退出）
             _queue = new BlockingCollection<string>();
+            _queue.CompleteAdding();
         }
 
         /// <summary>

@@ -124,7 +124,13 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         // 清除所有统计数据
         public void ClearData()
         {
-            DeviceStatistics.Clear();
+            foreach (var device in DeviceStatistics)
+            {
+                device.TotalTested = 0;
+                device.TotalPassed = 0;
+                device.TotalFailed = 0;
+                device.Yieid = 0;
+            }
             SoftwareBinInformation.Clear();
             HardwareBinInformation.Clear();
             SaveToJson(_filePath);
