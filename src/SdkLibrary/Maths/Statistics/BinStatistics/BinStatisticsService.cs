@@ -23,7 +23,7 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         }
         public IEnumerable<BinStatisticsModel> BinModels => _bins.ToList();
         private readonly string _filePath = Path.Combine(Environment.CurrentDirectory, "Configs", "BinAlarm.json");
-        private object _lockOjbect = new object();
+        private object _lockObject = new object();
         /// <summary>
         /// 初始化 Bin 数据
         /// </summary>
@@ -117,7 +117,7 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         /// </summary>
         public void SaveToJson()
         {
-            lock (_lockOjbect)
+            lock (_lockObject)
             {
                 JsonSerializerSettings settings = new JsonSerializerSettings()
                 {
@@ -135,7 +135,7 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         /// </summary>
         private void CheckAndTriggerAlarm(BinStatisticsModel bin)
         {
-            lock (_lockOjbect)
+            lock (_lockObject)
             {
                 bool isAlarmTriggered = bin.AlarmModel switch
                 {
