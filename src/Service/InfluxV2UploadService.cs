@@ -159,7 +159,7 @@ namespace Tools.CQ.LI.Service
                         stream.Write(bytes, 0, bytes.Length);
                     }
 
-                    using ((HttpWebResponse)req.GetResponse())
+                    using (req.GetResponse())
                     {
                         // 成功写入，记录成功日志
                         WriteLocalLog(batch);

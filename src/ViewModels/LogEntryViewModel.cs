@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using Tools.CQ.LI.Service;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Tools.CQ.LI;
 namespace Tools.CQ.LI.ViewModels
 {
     /// <summary>

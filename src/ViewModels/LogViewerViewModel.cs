@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Tools.CQ.LI.Service;
-using Tools.CQ.LI;
 
 namespace Tools.CQ.LI.ViewModels
 {
